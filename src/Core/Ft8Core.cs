@@ -85,5 +85,6 @@ public enum SuperFoxTrust
     Verified = 1,
     Failed = 2,
     NoKey = 3,
+    Unverified = 4,
 }
 #pragma warning restore CA1028

@@ -1012,7 +1012,7 @@ public sealed class Ft8Sequencer
     {
         if (_logTaken || _dx.Length < 3) return;
         var radiatedClose = _sentClose || (leaving && _rr73Out);
-        if (!NativeFt8Log.ShouldCommit(_dx, _halt, worked: radiatedClose, leaving, radiated))
+        if (!NativeFt8Log.ShouldCommit(_dx, _halt, sentClose: radiatedClose, leaving, radiated))
             return;
         _logTaken = true;
         _resendDx = _dx;

@@ -78,7 +78,7 @@ public sealed class NativeFt8Host : IDisposable
             Changed?.Invoke();
         });
         _audio = new Ft8AudioEngine(audio ?? throw new ArgumentNullException(nameof(audio), "the engine needs RADIO's audio"),
-                                    fade: null, tx);
+                                    clock: null, tx);
         _audio.DeepDecodeRequested += OnDeepDecode;
         _audio.SlotBeginning += period =>
         {
