@@ -490,6 +490,12 @@ public sealed class Ft8Sequencer
     {
         lock (_gate)
         {
+            if ((dxCall ?? "").Trim().Length < 3)
+            {   // an empty call resets the QSO: no DX, nothing armed
+                _dx = ""; _dxGrid = ""; _txIndex = 0; _txEnabled = false;
+                _msgs = new[] { "", "", "", "", "", "" };
+                return;
+            }
             ArmWorkLocked(dxCall, snr, dxGrid, fromCq, txIndex: _opt.SkipTx1 ? 2 : 1, source: "sequencer");
             ApplyWorkRoleLocked();
             _txEnabled = _opt.OpMode != Ft8OpMode.SuperHound || _foxHeard;

@@ -12,17 +12,17 @@
 
 /* ---- geometry ------------------------------------------------------------------------ */
 
-static void geom_base(geom_t *g, int nsym, int nsps, int ntones, int bits, int step, int lead, int tone0)
+static void geom_base(geom_t *g, int nsym, int nsps, int ntones, int bits, int pad, int spread, int lead, int tone0)
 {
     g->nsym = nsym; g->nsps = nsps; g->ntones = ntones; g->bits = bits;
-    g->step = step; g->lead = lead; g->tone0 = tone0;
+    g->pad = pad; g->step = pad * spread; g->lead = lead; g->tone0 = tone0;
     memset(g->sync, -1, sizeof g->sync);
 }
 
 void geom_ft8(geom_t *g)
 {
     static const signed char costas[7] = {3, 1, 4, 0, 6, 5, 2};
-    geom_base(g, 79, 1920, 8, 3, 2, 0, 0);
+    geom_base(g, 79, 1920, 8, 3, 4, 1, 0, 0);
     for (int b = 0; b < 3; b++)
         for (int i = 0; i < 7; i++) g->sync[b * 36 + i] = costas[i];
 }
@@ -31,7 +31,7 @@ void geom_ft4(geom_t *g)
 {
     static const signed char blocks[4][4] = {{0, 1, 3, 2}, {1, 0, 2, 3}, {2, 3, 1, 0}, {3, 2, 0, 1}};
     static const int at[4] = {1, 34, 67, 100};
-    geom_base(g, 105, 576, 4, 2, 2, 0, 0);
+    geom_base(g, 105, 576, 4, 2, 4, 1, 0, 0);
     g->sync[0] = g->sync[104] = 0;   /* ramp symbols */
     for (int b = 0; b < 4; b++)
         for (int i = 0; i < 4; i++) g->sync[at[b] + i] = blocks[b][i];
@@ -44,7 +44,7 @@ int geom_q65(geom_t *g, int period, int letter)
              : period == 120 ? 16000 : period == 300 ? 41472 : 0;
     if (letter >= 'a') letter -= 32;
     if (nsps == 0 || letter < 'A' || letter > 'E') return -1;
-    geom_base(g, 85, nsps, 65, 6, 2 << (letter - 'A'), 12000, 1);
+    geom_base(g, 85, nsps, 65, 6, 2, 1 << (letter - 'A'), 12000, 1);
     for (int i = 0; i < 22; i++) g->sync[at[i]] = 0;
     return 0;
 }
@@ -314,7 +314,7 @@ int encode_tones(const geom_t *g, const uint8_t payload[10], uint8_t *tones)
 int synthesize(const geom_t *g, const uint8_t *tones, float f0, short *pcm, int cap)
 {
     int n = g->lead + g->nsym * g->nsps;
-    double df = 12000.0 / g->nsps * (g->step / 2), phase = 0;
+    double df = 12000.0 / g->nsps * g->step / g->pad, phase = 0;
     if (cap < n) return -1;
     memset(pcm, 0, sizeof(short) * (size_t)g->lead);
     for (int i = g->lead; i < n; i++) {
@@ -350,10 +350,10 @@ static void dft(const double complex *in, double complex *out, int n, int stride
 
 int spec_build(spec_t *s, const geom_t *g, const short *pcm, int n, float lo_hz, float hi_hz)
 {
-    int nsps = g->nsps, nfft = 2 * nsps, hop = nsps / 4;
+    int nsps = g->nsps, nfft = g->pad * nsps, hop = nsps / 4;
     double bin = 12000.0 / nfft;
     memset(s, 0, sizeof *s);
-    s->nsps = nsps; s->step = g->step;
+    s->nsps = nsps; s->step = g->step; s->pad = g->pad;
     s->k0 = (int)floor(lo_hz / bin);
     int k1 = (int)ceil(hi_hz / bin) + (g->ntones - 1) * g->step + 1;
     if (k1 > nfft / 2) k1 = nfft / 2;
@@ -492,7 +492,7 @@ static int demod(const geom_t *g, const spec_t *s, int row, int bin, double nois
  * once, strongest first; stops at the budget (0 = none). */
 int decode_spec(const geom_t *g, const spec_t *s, float lo_hz, float hi_hz, hit_t *hits, int cap, int budget_ms)
 {
-    double t0 = now_ms(), bin_hz = 12000.0 / (2 * s->nsps);
+    double t0 = now_ms(), bin_hz = 12000.0 / (s->pad * s->nsps);
     int hop = s->nsps / 4, span = (g->ntones - 1) * g->step, found = 0;
     int r0 = (g->lead - 12000) / hop, r1 = (g->lead + 12000) / hop;
     int b0 = (int)ceil(lo_hz / bin_hz) - s->k0, b1 = (int)floor(hi_hz / bin_hz) - s->k0;
@@ -539,7 +539,7 @@ int decode_spec(const geom_t *g, const spec_t *s, float lo_hz, float hi_hz, hit_
         hit_t h;
         int ok = 0;
         memset(&h, 0, sizeof h);
-        /* The sync grid is a quarter symbol by half a tone: the neighbours get a try too. */
+        /* The sync grid is a quarter symbol by a fraction of a tone: the neighbours get a try too. */
         for (int d = 0; d < 9 && !ok; d++) {
             int row = cand[c].row + (d % 3 == 2 ? -1 : d % 3), bin = cand[c].bin + (d / 3 == 2 ? -1 : d / 3);
             if (row < 0 || bin < 0 || bin + span >= s->nb) continue;

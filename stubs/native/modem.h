@@ -9,11 +9,11 @@
 #define MSG_CHARS 36
 #define INFO_BITS 101 /* 77 payload bits + 24 CRC bits */
 
-/* One mode's waveform: symbols, samples per symbol, tones, bits per data symbol, padded FFT
- * bins between tones, the nominal start (samples), the first data tone and each symbol's
- * sync tone (-1 for a data symbol). */
+/* One mode's waveform: symbols, samples per symbol, tones, bits per data symbol, FFT bins
+ * between tones, the FFT length in symbols, the nominal start (samples), the first data tone
+ * and each symbol's sync tone (-1 for a data symbol). */
 typedef struct {
-    int nsym, nsps, ntones, bits, step, lead, tone0;
+    int nsym, nsps, ntones, bits, step, pad, lead, tone0;
     signed char sync[128];
 } geom_t;
 
@@ -25,9 +25,9 @@ typedef struct {
     int snr;
 } hit_t;
 
-/* Power spectrogram of a capture: rows every nsps/4 samples, bins of 12000/(2 nsps) Hz from k0. */
+/* Power spectrogram of a capture: rows every nsps/4 samples, bins of 12000/(pad nsps) Hz from k0. */
 typedef struct {
-    int nsps, step, rows, k0, nb, count;
+    int nsps, step, pad, rows, k0, nb, count;
     float *p;
 } spec_t;
 
