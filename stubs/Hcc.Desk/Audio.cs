@@ -122,9 +122,10 @@ public sealed class WavAudioBus : IAudioBus, IDisposable
                 _txBase = new DateTimeOffset(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0, TimeSpan.Zero);
                 _log.WriteLine("[audio] TX to " + _txPath + " from " + _txBase.ToString("HH:mm:ss"));
             }
-            // A write more than a second behind the clock starts a new transmission at its air time.
+            // The engine writes ahead of the clock; a write behind it (a new transmission, or one
+            // the engine resumed after skipping what was already due) goes in at its air time.
             var air = (long)((now - _txBase).TotalSeconds * 12_000);
-            if (_txAt < air - 12_000) _txAt = air;
+            if (_txAt < air - 240) _txAt = air;
             var bytes = new byte[pcm12k.Length * 2];
             for (var i = 0; i < pcm12k.Length; i++) BinaryPrimitives.WriteInt16LittleEndian(bytes.AsSpan(i * 2), pcm12k[i]);
             _tx.Position = 44 + _txAt * 2;

@@ -76,7 +76,9 @@ public class ReceiveTests
         Assert.Equal(1, slot / 180_000 % 2);
         var audio = new short[180_000];
         Array.Copy(tx, slot, audio, 0, Math.Min(audio.Length, tx.Length - slot));
-        var hit = Assert.Single(ModemTests.Dsp("Q65-15A").DecodeSlot(audio, 0));
+        var hits = ModemTests.Dsp("Q65-15A").DecodeSlot(audio, 0);
+        Assert.True(hits.Count == 1, "TX audio in " + txPath);
+        var hit = hits[0];
         Assert.Equal(answer, hit.Message);
         Assert.InRange(hit.FreqHz, 1195, 1205);
     }
