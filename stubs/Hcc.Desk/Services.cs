@@ -240,8 +240,9 @@ public sealed class MapView(TextWriter log)
 
     public void Points(IReadOnlyList<MapPoint> points)
     {
+        var changed = !points.Select(p => p.Label).SequenceEqual(Shown.Select(p => p.Label));
         Shown = points;
-        if (points.Count > 0) log.WriteLine("[map] " + string.Join(" ", points.Select(p => p.Label)));
+        if (changed && points.Count > 0) log.WriteLine("[map] " + string.Join(" ", points.Select(p => p.Label)));
     }
 
     public void Path(MapPath? path)
