@@ -425,19 +425,18 @@ static double now_ms(void)
 
 #define P(r, k) ((double)s->p[(size_t)(r) * s->nb + (k)])
 
-/* Ratio of the sync tones' power to the mean power of the other bins the signal spans. */
-static double sync_score(const geom_t *g, const spec_t *s, const double *cum, int row, int bin)
+/* Mean power of the sync tones over the band's noise floor: about 1 for noise, the bin SNR for a signal. */
+static double sync_score(const geom_t *g, const spec_t *s, int row, int bin, double noise)
 {
-    double on = 0, mean = 0;
-    int span = (g->ntones - 1) * g->step;
+    double on = 0;
+    int n = 0;
     for (int j = 0; j < g->nsym; j++) {
         int r = row + 4 * j;
         if (g->sync[j] < 0 || r >= s->rows) continue;
-        double sync = P(r, bin + g->sync[j] * g->step);
-        on += sync;
-        mean += (cum[(size_t)r * (s->nb + 1) + bin + span + 1] - cum[(size_t)r * (s->nb + 1) + bin] - sync) / span;
+        on += P(r, bin + g->sync[j] * g->step);
+        n++;
     }
-    return mean > 0 ? on / mean : 0;
+    return n ? on / (n * noise) : 0;
 }
 
 /* Soft bits of every data symbol, summed over the repetitions; then the CRC decides. */
@@ -510,17 +509,11 @@ int decode_spec(const geom_t *g, const spec_t *s, float lo_hz, float hi_hz, hit_
     double noise = sample[ns / 2] / log(2.0) + 1e-10 * s->nsps * s->count;   /* floor: about -100 dBFS */
     free(sample);
 
-    double *cum = malloc(sizeof(double) * (size_t)s->rows * (s->nb + 1));
-    for (int r = 0; r < s->rows; r++) {
-        double *c = cum + (size_t)r * (s->nb + 1);
-        c[0] = 0;
-        for (int k = 0; k < s->nb; k++) c[k + 1] = c[k] + P(r, k);
-    }
-    int nr = r1 - r0 + 1, nbins = b1 - b0 + 1, nc = 0;
+    int nr = r1 - r0 + 1, nbins = b1 - b0 + 1, nc = 0, room = 64;
     double *score = malloc(sizeof(double) * (size_t)nr * nbins);
     for (int r = 0; r < nr; r++)
-        for (int b = 0; b < nbins; b++) score[(size_t)r * nbins + b] = sync_score(g, s, cum, r0 + r, b0 + b);
-    cand_t *cand = malloc(sizeof(cand_t) * 400);
+        for (int b = 0; b < nbins; b++) score[(size_t)r * nbins + b] = sync_score(g, s, r0 + r, b0 + b, noise);
+    cand_t *cand = malloc(sizeof(cand_t) * room);
     for (int r = 0; r < nr; r++)
         for (int b = 0; b < nbins; b++) {
             double v = score[(size_t)r * nbins + b];
@@ -530,7 +523,9 @@ int decode_spec(const geom_t *g, const spec_t *s, float lo_hz, float hi_hz, hit_
                     int rr = r + dr, bb = b + db;
                     if ((dr || db) && rr >= 0 && rr < nr && bb >= 0 && bb < nbins && score[(size_t)rr * nbins + bb] > v) peak = 0;
                 }
-            if (peak && nc < 400) cand[nc++] = (cand_t){r0 + r, b0 + b, v};
+            if (!peak) continue;
+            if (nc == room) cand = realloc(cand, sizeof(cand_t) * (room *= 2));
+            cand[nc++] = (cand_t){r0 + r, b0 + b, v};
         }
     qsort(cand, nc, sizeof(cand_t), by_score);
 
@@ -562,7 +557,7 @@ int decode_spec(const geom_t *g, const spec_t *s, float lo_hz, float hi_hz, hit_
         h.score = (float)cand[c].score;
         hits[found++] = h;
     }
-    free(cum); free(score); free(cand);
+    free(score); free(cand);
     qsort(hits, found, sizeof(hit_t), by_snr);
     return found;
 }

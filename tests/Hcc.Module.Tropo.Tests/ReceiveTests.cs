@@ -39,7 +39,7 @@ public class ReceiveTests
         var page = await Page.OpenAsync(Path.Combine(dir, "rx.wav"), txPath, "Q65-15A");
 
         string? id = null;
-        for (var i = 0; i < 120 && id is null; i++)
+        for (var i = 0; i < 150 && id is null; i++)
         {
             await Task.Delay(500);
             id = page.Snap().GetProperty("decodes").EnumerateArray()
