@@ -490,7 +490,7 @@ public sealed class Ft8Sequencer
     {
         lock (_gate)
         {
-            if ((dxCall ?? "").Trim().Length < 3)
+            if (string.IsNullOrWhiteSpace(dxCall) || dxCall.Trim().Length < 3)
             {   // an empty call resets the QSO: no DX, nothing armed
                 _dx = ""; _dxGrid = ""; _txIndex = 0; _txEnabled = false;
                 _msgs = new[] { "", "", "", "", "", "" };
