@@ -52,6 +52,7 @@ public class ReceiveTests
             row.GetProperty("df").GetInt32(), row.GetProperty("looksCq").GetBoolean()));
         Assert.Contains(page.Station.Spots.Heard, h => h.Call == "K1ABC" && h.FreqHz == 144_181_200);
         Assert.Contains(page.Station.Map.Shown, p => p.Label == "K1ABC");
+        Assert.Equal(16, page.Snap().GetProperty("waterfall").GetProperty("levels").GetArrayLength());   // AF lines of the RX audio
 
         Assert.True((await page.Op($$"""{"op":"work","id":"{{id}}"}""")).Success);
         var snap = page.Snap();
