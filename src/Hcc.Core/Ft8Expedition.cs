@@ -125,7 +125,8 @@ public sealed class Ft8FoxRoster
             _streams.RemoveAt(0);
 
         if (!Ft8Expedition.IsFoxStreamHz(hz))
-            hz = Ft8Expedition.FoxBaseHz + _streams.Count * 60;
+            hz = Enumerable.Range(0, Ft8Expedition.MaxFoxStreams).Select(k => Ft8Expedition.FoxBaseHz + k * 60)
+                .First(f => !_streams.Exists(s => s.AudioHz == f));
 
         var entry = new Ft8FoxStream { HoundCall = hound, AudioHz = hz, Snr = snr };
         _streams.Add(entry);

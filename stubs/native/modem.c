@@ -195,7 +195,8 @@ static int pack_free(const char *t, uint8_t *p)
 }
 
 /* Standard messages (CQ/QRZ/DE [tag] or a call, a call, then grid / report / R-report /
- * RRR / RR73 / 73) and free text up to 13 characters; non-zero for anything else. */
+ * RRR / RR73 / 73), the Fox compound (CALL RR73; CALL REPORT) and free text up to 13
+ * characters; non-zero for anything else. */
 int pack77(const char *text, uint8_t p[10])
 {
     char buf[64], *tok[5];
@@ -206,8 +207,11 @@ int pack77(const char *text, uint8_t p[10])
     for (char *s = strtok(buf, " "); s && n < 5; s = strtok(NULL, " ")) tok[n++] = s;
     if (n == 0) return -1;
     uint32_t c1, c2, x = 0;
-    int w = 0, ok = -1;
-    if (n >= 2 && n <= 4) {
+    int w = 0, ok = -1, type = 1;
+    if (n == 4 && !strcmp(tok[1], "RR73;")) {
+        ok = pack_call(tok[0], &c1) || pack_call(tok[2], &c2) || pack_extra(tok[3], &x) || x < 32401 || x > 32500 ? -1 : 0;
+        type = 3;
+    } else if (n >= 2 && n <= 4) {
         if (!strcmp(tok[0], "CQ") && n >= 3 && (n == 4 || pack_call(tok[1], &c1) != 0)) {
             uint32_t t = 0;
             int len = (int)strlen(tok[1]);
@@ -229,7 +233,7 @@ int pack77(const char *text, uint8_t p[10])
     }
     if (ok == 0) {
         memset(p, 0, 10);
-        put_bits(p, 0, 3, 1);
+        put_bits(p, 0, 3, (unsigned)type);
         put_bits(p, 3, 28, c1);
         put_bits(p, 31, 28, c2);
         put_bits(p, 59, 15, x);
@@ -251,11 +255,13 @@ int unpack77(const uint8_t p[10], char *text, int cap)
 {
     char out[64], a[16], b[16], x[8];
     int type = (int)get_bits(p, 0, 3);
-    if (type == 1) {
+    if (type == 1 || type == 3) {
         if (get_bits(p, 74, 3) != 0) return -1;
         uint32_t c1 = (uint32_t)get_bits(p, 3, 28), c2 = (uint32_t)get_bits(p, 31, 28), e = (uint32_t)get_bits(p, 59, 15);
         if (c2 >= CALLS || unpack_word(c1, a) || unpack_word(c2, b) || unpack_extra(e, x)) return -1;
-        snprintf(out, sizeof out, "%s %s%s%s", a, b, x[0] ? " " : "", x);
+        if (type == 3 && (c1 >= CALLS || e < 32401 || e > 32500)) return -1;
+        if (type == 3) snprintf(out, sizeof out, "%s RR73; %s %s", a, b, x);
+        else snprintf(out, sizeof out, "%s %s%s%s", a, b, x[0] ? " " : "", x);
     } else if (type == 2) {
         if (get_bits(p, 74, 3) != 0) return -1;
         unsigned __int128 v = get_bits(p, 3, 71);
@@ -432,7 +438,7 @@ static double sync_score(const geom_t *g, const spec_t *s, int row, int bin, dou
     int n = 0;
     for (int j = 0; j < g->nsym; j++) {
         int r = row + 4 * j;
-        if (g->sync[j] < 0 || r >= s->rows) continue;
+        if (g->sync[j] < 0 || r < 0 || r >= s->rows) continue;
         on += P(r, bin + g->sync[j] * g->step);
         n++;
     }
@@ -449,7 +455,7 @@ static int demod(const geom_t *g, const spec_t *s, int row, int bin, double nois
         int r = row + 4 * j;
         double top = 0;
         for (int t = 0; t < m; t++) {
-            pw[t] = r < s->rows ? P(r, bin + (g->tone0 + t) * g->step) / noise : 0;
+            pw[t] = r >= 0 && r < s->rows ? P(r, bin + (g->tone0 + t) * g->step) / noise : 0;
             if (pw[t] > top) top = pw[t];
         }
         /* Bit log-likelihood of non-coherent M-FSK: log-sum-exp of the tone powers on each side. */
@@ -487,15 +493,15 @@ static int demod(const geom_t *g, const spec_t *s, int row, int bin, double nois
     return -1;
 }
 
-/* Every signal with f0 in [lo_hz, hi_hz] and a start within about 1 s of nominal, each message
- * once, strongest first; stops at the budget (0 = none). */
+/* Every signal with f0 in [lo_hz, hi_hz] and a start within about 1 s of nominal, also before
+ * the capture's first sample (rows below 0 count as absent), each message once, strongest
+ * first; stops at the budget (0 = none). */
 int decode_spec(const geom_t *g, const spec_t *s, float lo_hz, float hi_hz, hit_t *hits, int cap, int budget_ms)
 {
     double t0 = now_ms(), bin_hz = 12000.0 / (s->pad * s->nsps);
     int hop = s->nsps / 4, span = (g->ntones - 1) * g->step, found = 0;
     int r0 = (g->lead - 12000) / hop, r1 = (g->lead + 12000) / hop;
     int b0 = (int)ceil(lo_hz / bin_hz) - s->k0, b1 = (int)floor(hi_hz / bin_hz) - s->k0;
-    if (r0 < 0) r0 = 0;
     if (r1 > s->rows - 1) r1 = s->rows - 1;
     if (b0 < 0) b0 = 0;
     if (b1 > s->nb - 1 - span) b1 = s->nb - 1 - span;
@@ -537,7 +543,7 @@ int decode_spec(const geom_t *g, const spec_t *s, float lo_hz, float hi_hz, hit_
         /* The sync grid is a quarter symbol by a fraction of a tone: the neighbours get a try too. */
         for (int d = 0; d < 9 && !ok; d++) {
             int row = cand[c].row + (d % 3 == 2 ? -1 : d % 3), bin = cand[c].bin + (d / 3 == 2 ? -1 : d / 3);
-            if (row < 0 || bin < 0 || bin + span >= s->nb) continue;
+            if (row < r0 || bin < 0 || bin + span >= s->nb) continue;
             ok = demod(g, s, row, bin, noise, h.payload) == 0 && unpack77(h.payload, h.message, MSG_CHARS) == 0;
             if (ok) { cand[c].row = row; cand[c].bin = bin; }
         }
@@ -548,7 +554,7 @@ int decode_spec(const geom_t *g, const spec_t *s, float lo_hz, float hi_hz, hit_
         double sig = 0;
         int n = 0;
         for (int j = 0; j < g->nsym; j++)
-            if (g->sync[j] >= 0 && cand[c].row + 4 * j < s->rows) { sig += P(cand[c].row + 4 * j, cand[c].bin + g->sync[j] * g->step); n++; }
+            if (g->sync[j] >= 0 && cand[c].row + 4 * j >= 0 && cand[c].row + 4 * j < s->rows) { sig += P(cand[c].row + 4 * j, cand[c].bin + g->sync[j] * g->step); n++; }
         sig /= n ? n : 1;
         double snr = 10 * log10(fmax((sig - noise) / noise, 1e-3) * 4.8 / s->nsps);
         h.snr = (int)lrint(fmin(fmax(snr, -30), 30));

@@ -56,6 +56,10 @@ public class ModemTests
         Assert.InRange(report.FreqHz, 1900 - spacingHz, 1900 + spacingHz);
         Assert.All(hits, h => Assert.InRange(h.Snr, -14, -6));
         Assert.All(hits, h => Assert.InRange(h.Dt, -0.5f, 0.5f));
+
+        // FT8/FT4 signals that start on the boundary of a capture that begins 0.1 s late.
+        if (mode != "Q65-30A")
+            Assert.Equal(2, Dsp(mode).DecodeSlot(pcm[1200..], 0).Count);
     }
 
     [Fact]
@@ -74,7 +78,6 @@ public class ModemTests
     public void A_text_that_cannot_be_packed_gives_no_wave_and_one_that_can_has_the_mode_length()
     {
         Assert.Empty(Ft8Waveform.TrySynthesize("CQ K1ABC FN42 AND A LOT MORE", 1000, "Q65-30A") ?? []);
-        Assert.Empty(Ft8Waveform.TrySynthesize("K1ABC RR73; W9XYZ -10", 1000, "FT8") ?? []);
         Assert.Equal(new Q65Mode(30, 'A').WaveSamples, Ft8Waveform.TrySynthesize("TNX 73 GL", 1000, "Q65-30A")!.Length);
         Assert.Equal(Ft8Frames.WaveformSamples, Ft8Waveform.TrySynthesize("K1ABC/P W9XYZ", 1000, "FT8")!.Length);
         Assert.Equal(Ft8Frames.Ft4WaveformSamples, Ft8Waveform.TrySynthesize("CQ POTA K1ABC FN42", 1000, "FT4")!.Length);

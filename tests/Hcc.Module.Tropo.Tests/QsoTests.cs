@@ -150,6 +150,22 @@ public class QsoTests
         seq.OnDecode(Tick("VK0EK W9XYZ R-03"), Ft8PeriodKind.Odd);
         Assert.Equal("W9XYZ RR73; K1ABC -06", seq.CurrentMessage);
         Assert.Equal(2, seq.ToRadioStatus().SpecialOp);
+        foreach (var mode in new[] { "FT8", "FT4" })   // the hand-off goes on the air as one message
+        {
+            var pcm = ModemTests.Mix(mode, DigiModes.Resolve(mode).Spec.SlotSamples, -5, 1, (seq.CurrentMessage, seq.TxAudioHz));
+            Assert.Equal(seq.CurrentMessage, Assert.Single(ModemTests.Dsp(mode).DecodeSlot(pcm, 0)).Message);
+        }
+    }
+
+    [Fact]
+    public void Fox_roster_gives_a_new_stream_a_free_frequency_after_eviction_and_removal()
+    {
+        var roster = new Ft8FoxRoster();
+        foreach (var call in new[] { "W1AA", "W2BB", "W3CC", "W4DD", "W5EE", "W6FF", "W7GG" })
+            roster.Assign(call, 0, -10);
+        roster.Remove("W5EE");
+        roster.Assign("W8HH", 0, -10);
+        Assert.Equal(5, roster.Streams.Select(s => s.AudioHz).Distinct().Count());
     }
 
     /// <summary>Receive audio of a slot-aligned signal repeated in every slot, read as the wall clock plays it.</summary>
