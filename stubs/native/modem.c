@@ -551,11 +551,7 @@ int decode_spec(const geom_t *g, const spec_t *s, float lo_hz, float hi_hz, hit_
         int dup = 0;
         for (int i = 0; i < found && !dup; i++) dup = !strcmp(hits[i].message, h.message);
         if (dup) continue;
-        double sig = 0;
-        int n = 0;
-        for (int j = 0; j < g->nsym; j++)
-            if (g->sync[j] >= 0 && cand[c].row + 4 * j >= 0 && cand[c].row + 4 * j < s->rows) { sig += P(cand[c].row + 4 * j, cand[c].bin + g->sync[j] * g->step); n++; }
-        sig /= n ? n : 1;
+        double sig = sync_score(g, s, cand[c].row, cand[c].bin, noise) * noise;   /* mean sync power */
         double snr = 10 * log10(fmax((sig - noise) / noise, 1e-3) * 4.8 / s->nsps);
         h.snr = (int)lrint(fmin(fmax(snr, -30), 30));
         h.freq = (float)((cand[c].bin + s->k0) * bin_hz);
