@@ -47,10 +47,9 @@ namespace HamCommandCenter.Core
                 lock (_gate)
                     wait = _tick.Task;
 
-                using var reg = ct.Register(() => _tick.TrySetCanceled(ct));
                 try
                 {
-                    await wait.ConfigureAwait(false);
+                    await wait.WaitAsync(ct).ConfigureAwait(false);
                 }
                 catch (TaskCanceledException) when (ct.IsCancellationRequested)
                 {
@@ -58,7 +57,7 @@ namespace HamCommandCenter.Core
                 }
                 catch (TaskCanceledException)
                 {
-                    // Tick cancelled for another waiter; recheck deadline.
+                    // Ticks are only completed, never cancelled; recheck deadline.
                 }
             }
         }

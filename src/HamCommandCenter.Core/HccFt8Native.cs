@@ -58,13 +58,13 @@ public static partial class HccFt8Native
         HccFt8Hit* hits, int hitCap, int maxLdpcIters, int budgetMs);
 
     /// <summary>
-    /// Verify a SuperFox signature over <paramref name="payload"/>; the fox
-    /// callsign is written to <paramref name="foxCall"/>.
+    /// Verify a SuperFox signature over <paramref name="payload"/> against the
+    /// Fox's <paramref name="publicKey"/>; the fox callsign is written to <paramref name="foxCall"/>.
     /// </summary>
     [LibraryImport(LibraryName, EntryPoint = "hcc_sf_verify")]
     public static unsafe partial int SuperFoxVerify(
         byte* payload, int payloadLen, byte* signature, int signatureLen,
-        byte* foxCall, int foxCallCap);
+        byte* publicKey, int publicKeyLen, byte* foxCall, int foxCallCap);
 
     /// <summary>FT8 pack77 reference (tests & the message builder).</summary>
     [LibraryImport(LibraryName, EntryPoint = "hcc_ft8_pack77")]

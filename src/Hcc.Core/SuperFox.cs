@@ -41,7 +41,7 @@ public sealed class SuperFoxKeyRing : ISuperFoxVerifier
             return new SuperFoxVerifyResult(SuperFoxTrust.NoKey, call, "no public key");
 
         // Ed25519 verification needs the native wrapper (hcc_sf_verify).
-        if (Ft8LibNative.WrapperLoaded && TryNative(frame, call, out var native))
+        if (Ft8LibNative.WrapperLoaded && TryNative(frame, call, registered, out var native))
             return native;
 
         var payload = frame.Payload.Span;
@@ -52,7 +52,7 @@ public sealed class SuperFoxKeyRing : ISuperFoxVerifier
         return new SuperFoxVerifyResult(SuperFoxTrust.Unknown, call, "sha256-not-superfox");
     }
 
-    private static unsafe bool TryNative(SuperFoxSignature frame, string call, out SuperFoxVerifyResult result)
+    private static unsafe bool TryNative(SuperFoxSignature frame, string call, byte[] publicKey, out SuperFoxVerifyResult result)
     {
         result = default;
         try
@@ -62,9 +62,10 @@ public sealed class SuperFoxKeyRing : ISuperFoxVerifier
             var foxOut = new byte[16];
             fixed (byte* p = payload)
             fixed (byte* s = signature)
+            fixed (byte* k = publicKey)
             fixed (byte* f = foxOut)
             {
-                int rc = HccFt8Native.SuperFoxVerify(p, payload.Length, s, signature.Length, f, foxOut.Length);
+                int rc = HccFt8Native.SuperFoxVerify(p, payload.Length, s, signature.Length, k, publicKey.Length, f, foxOut.Length);
                 if (rc < 0)
                     return false;
                 string fox = System.Text.Encoding.ASCII.GetString(foxOut).TrimEnd('\0', ' ');

@@ -1,9 +1,11 @@
+using System.Diagnostics;
 using HamCommandCenter.Core;
 using HamCommandCenter.Core.Ft8;
 
 namespace Hcc.Module.Tropo.Tests;
 
-/// <summary>The helper classes kept as library calls of the engine.</summary>
+/// <summary>The helper classes kept as library calls of the engine; alone, so the clock test can read the process's CPU time.</summary>
+[CollectionDefinition(nameof(LibraryTests), DisableParallelization = true), Collection(nameof(LibraryTests))]
 public class LibraryTests
 {
     private static DecodeTick Row(string message, uint timeMs, bool isNew = true, string id = "") =>
@@ -131,6 +133,18 @@ public class LibraryTests
         Assert.False(wait.IsCompleted);
         clock.Advance(TimeSpan.FromSeconds(5));
         await wait.WaitAsync(TimeSpan.FromSeconds(5));
+
+        using var cancel = new CancellationTokenSource();                // one waiter cancels, the other waits idle
+        var cancelled = clock.Delay(TimeSpan.FromSeconds(10), cancel.Token);
+        var other = clock.Delay(TimeSpan.FromSeconds(10), CancellationToken.None);
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled);
+        var cpu = Process.GetCurrentProcess().TotalProcessorTime;
+        await Task.Delay(500);
+        cpu = Process.GetCurrentProcess().TotalProcessorTime - cpu;
+        clock.Advance(TimeSpan.FromSeconds(10));
+        await other.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(cpu < TimeSpan.FromMilliseconds(250), $"{cpu.TotalMilliseconds} ms of CPU while idle");
     }
 
     [Fact]
