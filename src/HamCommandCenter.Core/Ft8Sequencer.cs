@@ -31,9 +31,9 @@ public sealed class Ft8Sequencer
     /// <summary>Finished QSOs waiting to be logged.</summary>
     private readonly Queue<NativeQsoDraft> _done = new();
     /// <summary>Pileup cache — calls we heard calling us.</summary>
-    private readonly List<(string C, int S, string G, DecodeTick T, Ft8PeriodKind H, int Cy)> _callers = new();
+    private readonly List<(string Call, int Snr, string Grid, DecodeTick Tick, Ft8PeriodKind Heard, int Cycle)> _callers = new();
     /// <summary>Fox: queue of new callers while we are busy.</summary>
-    private readonly List<(string C, int S, string G, DecodeTick T, Ft8PeriodKind H)> _foxQueue = new();
+    private readonly List<(string Call, int Snr, string Grid, DecodeTick Tick, Ft8PeriodKind Heard)> _foxQueue = new();
     /// <summary>Our close went out; waiting for one listen period.</summary>
     private bool _awaitListen;
     /// <summary>A listen period passed after our close.</summary>
@@ -73,13 +73,13 @@ public sealed class Ft8Sequencer
             for (var i = 0; i < _callers.Count; i++)
             {
                 var c = _callers[i];
-                var (lat, lon, pos) = DigiEngineHost.Locate(c.C, c.G);
+                var (lat, lon, pos) = DigiEngineHost.Locate(c.Call, c.Grid);
                 o[i] = new HunterCaller
                 {
-                    Call = c.C,
-                    Grid = c.G,
-                    Snr  = c.S,
-                    Age  = Math.Max(0, _cycle - c.Cy),
+                    Call = c.Call,
+                    Grid = c.Grid,
+                    Snr  = c.Snr,
+                    Age  = Math.Max(0, _cycle - c.Cycle),
                     Lat  = lat,
                     Lon  = lon,
                     Pos  = pos,
@@ -1072,30 +1072,30 @@ public sealed class Ft8Sequencer
     {
         var pick = TakeBestCallerLocked();
         if (pick == null) return;
-        var nextTx = Ft8Console.NextTxAfter(pick.Value.T.Message, _opt.MyCall, _opt.SkipTx1);
-        ArmWorkLocked(pick.Value.C, pick.Value.S, pick.Value.G, fromCq: true,
+        var nextTx = Ft8Console.NextTxAfter(pick.Value.Tick.Message, _opt.MyCall, _opt.SkipTx1);
+        ArmWorkLocked(pick.Value.Call, pick.Value.Snr, pick.Value.Grid, fromCq: true,
             txIndex: nextTx, source: source);
-        var extra = ExtraToken(pick.Value.T.Message);
+        var extra = ExtraToken(pick.Value.Tick.Message);
         if (Ft8Console.LooksReport(extra))
             _rptRcvd = Ft8Console.FormatSnr(Ft8Console.ParseReportSnr(extra));
         if (Ft8Expedition.IsHoundRole(_opt.OpMode) || Ft8Expedition.IsFoxRole(_opt.OpMode))
             ApplyWorkRoleLocked();
         else
-            LockOpposite(pick.Value.H);
+            LockOpposite(pick.Value.Heard);
         _txEnabled = true;
         _halt = "";
     }
 
-    private (string C, int S, string G, DecodeTick T, Ft8PeriodKind H)? TakeBestCallerLocked()
+    private (string Call, int Snr, string Grid, DecodeTick Tick, Ft8PeriodKind Heard)? TakeBestCallerLocked()
     {
         ExpireCallersLocked();
         if (_callers.Count == 0) return null;
         var bi = 0;
         for (var i = 1; i < _callers.Count; i++)
-            if (_callers[i].S > _callers[bi].S) bi = i;
+            if (_callers[i].Snr > _callers[bi].Snr) bi = i;
         var b = _callers[bi];
         _callers.Clear();
-        return (b.C, b.S, b.G, b.T, b.H);
+        return (b.Call, b.Snr, b.Grid, b.Tick, b.Heard);
     }
 
     /// <summary>Remember a caller — one entry per call, best SNR kept.</summary>
@@ -1105,8 +1105,8 @@ public sealed class Ft8Sequencer
         if (their.Length < 3) return;
         for (var i = 0; i < _callers.Count; i++)
         {
-            if (!Ft8Console.SameCall(_callers[i].C, their)) continue;
-            if (snr > _callers[i].S)
+            if (!Ft8Console.SameCall(_callers[i].Call, their)) continue;
+            if (snr > _callers[i].Snr)
                 _callers[i] = (their, snr, grid ?? "", tick, heard, _cycle);
             return;
         }
@@ -1121,8 +1121,8 @@ public sealed class Ft8Sequencer
         if (Ft8Console.SameCall(their, _dx) || IsMe(their)) return;
         for (var i = 0; i < _foxQueue.Count; i++)
         {
-            if (!Ft8Console.SameCall(_foxQueue[i].C, their)) continue;
-            if (snr > _foxQueue[i].S) _foxQueue[i] = (their, snr, grid, tick, heard);
+            if (!Ft8Console.SameCall(_foxQueue[i].Call, their)) continue;
+            if (snr > _foxQueue[i].Snr) _foxQueue[i] = (their, snr, grid, tick, heard);
             return;
         }
         if (_foxQueue.Count >= 5) _foxQueue.RemoveAt(0);
@@ -1134,12 +1134,12 @@ public sealed class Ft8Sequencer
         if (_foxQueue.Count == 0) return;
         var bi = 0;
         for (var i = 1; i < _foxQueue.Count; i++)
-            if (_foxQueue[i].S > _foxQueue[bi].S) bi = i;
+            if (_foxQueue[i].Snr > _foxQueue[bi].Snr) bi = i;
         var pick = _foxQueue[bi];
         _foxQueue.RemoveAt(bi);
-        var nextTx = Ft8Console.NextTxAfter(pick.T.Message, _opt.MyCall, _opt.SkipTx1);
-        ArmWorkLocked(pick.C, pick.S, pick.G, fromCq: true, txIndex: nextTx, source: "fox-queue");
-        var extra = ExtraToken(pick.T.Message);
+        var nextTx = Ft8Console.NextTxAfter(pick.Tick.Message, _opt.MyCall, _opt.SkipTx1);
+        ArmWorkLocked(pick.Call, pick.Snr, pick.Grid, fromCq: true, txIndex: nextTx, source: "fox-queue");
+        var extra = ExtraToken(pick.Tick.Message);
         if (Ft8Console.LooksReport(extra))
             _rptRcvd = Ft8Console.FormatSnr(Ft8Console.ParseReportSnr(extra));
         ApplyWorkRoleLocked();
@@ -1151,7 +1151,7 @@ public sealed class Ft8Sequencer
     {
         // Keep callers while a QSO is in flight; expire them between QSOs.
         if (QsoOpenLocked() && !_sentClose) return;
-        _callers.RemoveAll(c => c.Cy < _cycle - 2);
+        _callers.RemoveAll(c => c.Cycle < _cycle - 2);
     }
 
     private static bool IsRReport(string? extra)
@@ -1184,8 +1184,8 @@ public sealed class Ft8Sequencer
         if (Ft8Expedition.IsFoxRole(_opt.OpMode) && _txIndex == 4 && _dx.Length >= 3)
         {
             var hand = PeekBestCallerLocked();
-            if (hand != null && !Ft8Console.SameCall(hand.Value.C, _dx))
-                return Ft8Expedition.BuildFoxCompound(_dx, hand.Value.C, hand.Value.S);
+            if (hand != null && !Ft8Console.SameCall(hand.Value.Call, _dx))
+                return Ft8Expedition.BuildFoxCompound(_dx, hand.Value.Call, hand.Value.Snr);
         }
         return _txIndex is >= 1 and <= 6 ? _msgs[_txIndex - 1] : "";
     }
@@ -1204,23 +1204,23 @@ public sealed class Ft8Sequencer
         return _opt.DefaultTxHz;
     }
 
-    private (string C, int S, string G, DecodeTick T, Ft8PeriodKind H)? PeekBestCallerLocked()
+    private (string Call, int Snr, string Grid, DecodeTick Tick, Ft8PeriodKind Heard)? PeekBestCallerLocked()
     {
         if (Ft8Expedition.IsFoxRole(_opt.OpMode) && _foxQueue.Count > 0)
         {
             var qi = 0;
             for (var i = 1; i < _foxQueue.Count; i++)
-                if (_foxQueue[i].S > _foxQueue[qi].S) qi = i;
+                if (_foxQueue[i].Snr > _foxQueue[qi].Snr) qi = i;
             var q = _foxQueue[qi];
-            if (!Ft8Console.SameCall(q.C, _dx))
-                return (q.C, q.S, q.G, q.T, q.H);
+            if (!Ft8Console.SameCall(q.Call, _dx))
+                return (q.Call, q.Snr, q.Grid, q.Tick, q.Heard);
         }
         ExpireCallersLocked();
-        (string C, int S, string G, DecodeTick T, Ft8PeriodKind H)? best = null;
+        (string Call, int Snr, string Grid, DecodeTick Tick, Ft8PeriodKind Heard)? best = null;
         foreach (var c in _callers)
         {
-            if (Ft8Console.SameCall(c.C, _dx)) continue;
-            if (best == null || c.S > best.Value.S) best = (c.C, c.S, c.G, c.T, c.H);
+            if (Ft8Console.SameCall(c.Call, _dx)) continue;
+            if (best == null || c.Snr > best.Value.Snr) best = (c.Call, c.Snr, c.Grid, c.Tick, c.Heard);
         }
         return best;
     }
