@@ -34,9 +34,9 @@ public static class Ft8DecodeMapper
         var call = Ft8Console.ExtractWorkCall(message, "");
         if (slotMs <= 0) slotMs = 15000;
         var known = DigiModes.Find(engineMode);
-        bool q65 = known is { } mode && mode.Item1 is Q65DigiMode;
-        bool shortSlot = !q65 && slotMs <= 7500;
-        var kind = known is { } found && !DigiModes.IsFtx(found.Item1) ? found.Item2.Glyph
+        bool q65 = known is { } mode && mode.Impl is Q65DigiMode;
+        bool shortSlot = !q65 && slotMs <= Ft8SlotClock.Ft4SlotMillis;
+        var kind = known is { } found && !DigiModes.IsFtx(found.Impl) ? found.Spec.Glyph
             : shortSlot ? "+" : "~";
         return new DecodeTick
         {

@@ -14,7 +14,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
     public const int DefaultLdpcIters = 25;
     public const int DefaultBudgetMs = 12000;
     /// <summary>Budget value that requests an unbounded decode.</summary>
-    public const int PipefullBudgetMs = -1;
+    public const int UnboundedBudgetMs = -1;
     /// <summary>Default decode budget for FT4.</summary>
     public const int Ft4DefaultBudgetMs = 4000;
 
@@ -143,7 +143,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
                     // FT4 needs the protocol-aware export; FT8-only DLLs lack it.
                     try
                     {
-                        n = HccFt8Native.DecodeFtx(pcm, pcm12k.Length, DefaultBudgetMs, (int)protocol, fMin, fMax,
+                        n = HccFt8Native.DecodeFtx(pcm, pcm12k.Length, Ft8Protocol.SampleRate, (int)protocol, fMin, fMax,
                             hitsPtr, native.Length, DefaultLdpcIters, budgetMs);
                         Ft4Unsupported = false;
                     }
@@ -159,26 +159,26 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
                     // older exports a DLL may still carry.
                     try
                     {
-                        n = HccFt8Native.DecodeFtxAp(pcm, pcm12k.Length, DefaultBudgetMs, (int)protocol, fMin, fMax,
+                        n = HccFt8Native.DecodeFtxAp(pcm, pcm12k.Length, Ft8Protocol.SampleRate, (int)protocol, fMin, fMax,
                             hitsPtr, native.Length, DefaultLdpcIters, budgetMs, _myCall);
                     }
                     catch (EntryPointNotFoundException)
                     {
                         try
                         {
-                            n = HccFt8Native.DecodeFtx(pcm, pcm12k.Length, DefaultBudgetMs, (int)protocol, fMin, fMax,
+                            n = HccFt8Native.DecodeFtx(pcm, pcm12k.Length, Ft8Protocol.SampleRate, (int)protocol, fMin, fMax,
                                 hitsPtr, native.Length, DefaultLdpcIters, budgetMs);
                         }
                         catch (EntryPointNotFoundException)
                         {
                             try
                             {
-                                n = HccFt8Native.DecodePcmBudget(pcm, pcm12k.Length, DefaultBudgetMs, hitsPtr, native.Length,
+                                n = HccFt8Native.DecodePcmBudget(pcm, pcm12k.Length, Ft8Protocol.SampleRate, hitsPtr, native.Length,
                                     DefaultLdpcIters, budgetMs);
                             }
                             catch (EntryPointNotFoundException)
                             {
-                                n = HccFt8Native.DecodePcm(pcm, pcm12k.Length, DefaultBudgetMs, hitsPtr, native.Length, DefaultLdpcIters);
+                                n = HccFt8Native.DecodePcm(pcm, pcm12k.Length, Ft8Protocol.SampleRate, hitsPtr, native.Length, DefaultLdpcIters);
                             }
                         }
                     }
@@ -215,15 +215,15 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
                     try
                     {
                         if (_q65AvgOn && _q65Avg != nint.Zero)
-                            n = HccQ65Native.DecodePcmAvg(pcm, pcm12k.Length, DefaultBudgetMs, mode.PeriodSeconds, mode.Letter,
+                            n = HccQ65Native.DecodePcmAvg(pcm, pcm12k.Length, Ft8Protocol.SampleRate, mode.PeriodSeconds, mode.Letter,
                                 fMin, fMax, ftol > 0 ? _q65RxHz : 0f, ftol, _q65DriftHz, _q65Avg, _myCall, _dxCall, hitsPtr, native.Length, budget);
                         else
-                            n = HccQ65Native.DecodePcmDrift(pcm, pcm12k.Length, DefaultBudgetMs, mode.PeriodSeconds, mode.Letter,
+                            n = HccQ65Native.DecodePcmDrift(pcm, pcm12k.Length, Ft8Protocol.SampleRate, mode.PeriodSeconds, mode.Letter,
                                 fMin, fMax, ftol > 0 ? _q65RxHz : 0f, ftol, _q65DriftHz, _myCall, _dxCall, hitsPtr, native.Length, budget);
                     }
                     catch (EntryPointNotFoundException)
                     {
-                        n = HccQ65Native.DecodePcm(pcm, pcm12k.Length, DefaultBudgetMs, mode.PeriodSeconds, mode.Letter,
+                        n = HccQ65Native.DecodePcm(pcm, pcm12k.Length, Ft8Protocol.SampleRate, mode.PeriodSeconds, mode.Letter,
                             fMin, fMax, ftol > 0 ? _q65RxHz : 0f, ftol, _myCall, _dxCall, hitsPtr, native.Length, budget);
                     }
                 }

@@ -21,7 +21,7 @@ public sealed class NativeFt8Pipeline
     {
         _seq     = sequencer;
         _dsp     = dsp ?? new UnavailableFt8Dsp();
-        _preview = preview ?? new HccFt8Dsp(12000);
+        _preview = preview ?? new HccFt8Dsp(HccFt8Dsp.DefaultBudgetMs);
         _table   = bandActivity;
     }
 
@@ -58,8 +58,8 @@ public sealed class NativeFt8Pipeline
                                        capture.SlotStart, capture.Period, band));
         }
 
-        var nm = DigiModes.Resolve(capture.Mode);
-        nm.Item1.ApplyDecoder(_dsp, nm.Item2);
+        var mode = DigiModes.Resolve(capture.Mode);
+        mode.Impl.ApplyDecoder(_dsp, mode.Spec);
 
         merged.AddRange(MergeSlot(_dsp.DecodeSlot(view, budgetMs ?? capture.BudgetMs),
                                   capture.SlotStart, capture.Period, band));
@@ -142,9 +142,9 @@ public sealed class NativeFt8Pipeline
             // SuperHound: a verified Fox signature marks the Fox as heard before OnDecode.
             if (_seq.OpMode == Ft8OpMode.SuperHound && h.Payload is { Length: > 0 })
             {
-                var foxCand = _seq.DxCall.Length >= 3 ? _seq.DxCall : tick.DxCall;
-                var st = _sfKeys.Verify(new SuperFoxSignature(foxCand, h.Payload, ReadOnlyMemory<byte>.Empty)).Trust;
-                if (st == SuperFoxTrust.Verified) _seq.NoteFoxHeard(SuperFoxTrust.Verified);
+                var foxCall = _seq.DxCall.Length >= 3 ? _seq.DxCall : tick.DxCall;
+                var trust = _sfKeys.Verify(new SuperFoxSignature(foxCall, h.Payload, ReadOnlyMemory<byte>.Empty)).Trust;
+                if (trust == SuperFoxTrust.Verified) _seq.NoteFoxHeard(SuperFoxTrust.Verified);
             }
             var plan = _seq.OnDecode(tick, period);
             DecodeReady?.Invoke(tick);
