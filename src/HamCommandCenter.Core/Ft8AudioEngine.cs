@@ -73,7 +73,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
     private DateTimeOffset _pttOnAt;
 
     private int _slotMs = 15_000;
-    private int _slotSamples = 180_000;
+    private int _slotSamples = Ft8Frames.SlotSamples;
     private string _mode = "FT8";
     private int _decodeMinSamples = 151_200;
     private short[] _drive = [];
@@ -147,7 +147,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
     {
         lock (_gate)
         {
-            var spec = DigiModes.Resolve(mode).Item2;
+            var spec = DigiModes.Resolve(mode).Spec;
             _mode = spec.Name;
             _slotMs = spec.SlotMillis;
             _slotSamples = spec.SlotSamples;
@@ -281,7 +281,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
 
     private void Run(CancellationToken ct)
     {
-        var slot = new short[180_000];
+        var slot = new short[Ft8Frames.SlotSamples];
         var scratch = _io.SampleRate == 48_000
             ? new short[960]
             : new short[240];
@@ -304,7 +304,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
                 var utc = _clock.UtcNow;
                 var start = Ft8SlotClock.SlotStart(utc, slotMs);
                 var isQ65 = Q65Mode.IsQ65(slotMode);
-                var earlyDecodes = !isQ65 && slotMs > 7_500;
+                var earlyDecodes = !isQ65 && slotMs > Ft8SlotClock.Ft4SlotMillis;
                 Array.Clear(slot);
                 var filled = 0;
                 var period = Ft8SlotClock.PeriodOf(start, slotMs);
@@ -424,7 +424,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
                     if (earlyDecodes
                         && earlyIndex < earlyOffsets.Length
                         && now >= start.AddSeconds(earlyOffsets[earlyIndex])
-                        && filled >= (int)(DecodeTailSamples * (earlyOffsets[earlyIndex] - 0.3)))
+                        && filled >= (int)(Ft8Protocol.SampleRate * (earlyOffsets[earlyIndex] - 0.3)))
                     {
                         var prefix = new short[filled];
                         Array.Copy(slot, prefix, filled);
@@ -682,7 +682,7 @@ public sealed partial class Ft8AudioEngine : IDisposable
     private static bool LateTxWindow(DateTimeOffset start, DateTimeOffset utc, int slotMs)
     {
         var elapsed = (utc - start).TotalSeconds;
-        var window = slotMs <= 7_500 ? 1.2 : 2.0;
+        var window = slotMs <= Ft8SlotClock.Ft4SlotMillis ? 1.2 : 2.0;
         return elapsed >= 0.0 && elapsed < window;
     }
 
@@ -703,8 +703,6 @@ public sealed partial class Ft8AudioEngine : IDisposable
     {
         if (at >= pcm.Length)
             return;
-
-        _ = (utc - start).TotalSeconds;
 
         var played = SamplesPlayed(start, utc);
         if (at < played)

@@ -66,14 +66,14 @@ public static class Ft8AutoSetup
         else if (ramMb > 0 && ramMb < 8192)
             threads = Math.Min(threads, 8);
 
-        var highHz = weakCpu ? 2500 : 3080;
+        var highHz = weakCpu ? 2500 : Ft8DecodeLimits.DefaultHighHz;
         var pick = weakCpu ? "first" : "best";
 
         var inCodec = PickRadioCodec(inputs, currentIn);
         var outCodec = PickRadioCodec(outputs, currentOut);
 
         var summary = DigiText.T("setup.ft8.autoSetupOk", cpu, ramMb > 0 ? ramMb : 0, threads, highHz);
-        return new Ft8AutoProfile(cpu, ramMb, threads, 50, highHz, true, true, false, pick, true, inCodec, outCodec, summary);
+        return new Ft8AutoProfile(cpu, ramMb, threads, Ft8DecodeLimits.DefaultLowHz, highHz, true, true, false, pick, true, inCodec, outCodec, summary);
     }
 
     /// <summary>

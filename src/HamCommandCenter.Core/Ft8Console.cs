@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using HamCommandCenter.Modules;
 
@@ -405,14 +406,14 @@ public sealed class Ft8Console
     /// </summary>
     public static string RemoteGrid(string message, string tickGrid, string myGrid)
     {
-        var me6 = ShortGrid(myGrid ?? string.Empty);
+        var myGrid4 = ShortGrid(myGrid ?? string.Empty);
 
         foreach (var candidate in new[] { LastGridToken(message), tickGrid })
         {
-            var grid6 = ShortGrid(candidate ?? string.Empty);
-            if (grid6.Length < 4) continue;
-            if (me6.Length >= 4 && grid6 == me6) continue;
-            return grid6;
+            var grid4 = ShortGrid(candidate ?? string.Empty);
+            if (grid4.Length < 4) continue;
+            if (myGrid4.Length >= 4 && grid4 == myGrid4) continue;
+            return grid4;
         }
 
         return "";
@@ -617,8 +618,8 @@ public sealed class Ft8Console
         var r = (report ?? "").Trim().ToUpperInvariant();
         if (r.Length == 0 || IsCloseToken(r)) return 0;
         if (r.StartsWith('R') && r.Length > 1) r = r[1..];
-        if (int.TryParse(r, System.Globalization.NumberStyles.Integer,
-                System.Globalization.CultureInfo.InvariantCulture, out int v))
+        if (int.TryParse(r, NumberStyles.Integer,
+                CultureInfo.InvariantCulture, out int v))
         {
             if (v > 49) v = 49;
             if (v < -50) v = -50;
@@ -632,7 +633,7 @@ public sealed class Ft8Console
     {
         if (snr > 49) snr = 49;
         if (snr < -50) snr = -50;
-        return snr.ToString("+00;-00", System.Globalization.CultureInfo.InvariantCulture);
+        return snr.ToString("+00;-00", CultureInfo.InvariantCulture);
     }
 
     /// <summary>A signal token: <c>-15</c>, <c>+05</c>, <c>R-07</c>, but not a grid and not a close.</summary>
@@ -641,8 +642,8 @@ public sealed class Ft8Console
         var t = (token ?? "").Trim().ToUpperInvariant();
         if (t.Length == 0 || IsCloseToken(t)) return false;
         if (t.StartsWith('R') && t.Length > 1) t = t[1..];
-        return int.TryParse(t, System.Globalization.NumberStyles.Integer,
-            System.Globalization.CultureInfo.InvariantCulture, out _);
+        return int.TryParse(t, NumberStyles.Integer,
+            CultureInfo.InvariantCulture, out _);
     }
 
     // ---- radio -> session ----------------------------------------------

@@ -19,25 +19,25 @@ public enum Ft8CallPick
 [StructLayout(LayoutKind.Sequential)]
 public unsafe struct HccFt8Hit
 {
-    public fixed byte Message[36];
+    public fixed byte Message[HccFt8Native.HitMessageChars];
     public float FreqHz;
     public float Dt;
     public int Snr;
     public int LdpcErrors;
-    public fixed byte Payload[10];
+    public fixed byte Payload[Ft8LibNative.PayloadBytes];
 }
 
 [StructLayout(LayoutKind.Sequential)]
 public unsafe struct HccQ65Hit
 {
-    public fixed byte Message[36];
+    public fixed byte Message[HccQ65Native.HitMessageChars];
     public float FreqHz;
     public float Dt;
     public int Snr;
     public int QFlag;
     public int Navg;
     public float SyncScore;
-    public fixed byte Payload[10];
+    public fixed byte Payload[Ft8LibNative.PayloadBytes];
 }
 
 /// <summary>

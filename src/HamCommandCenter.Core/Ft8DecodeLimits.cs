@@ -13,7 +13,7 @@ public static class Ft8DecodeLimits
 
     public static short[] PadSlot(ReadOnlySpan<short> pcm, string? protocol = null)
     {
-        int need = Ft8SlotClock.IsFt4(protocol) ? 90_000 : 180_000;
+        int need = Ft8SlotClock.IsFt4(protocol) ? Ft8Frames.Ft4SlotSamples : Ft8Frames.SlotSamples;
         if (pcm.Length == need)
             return pcm.ToArray();
         var buf = new short[need];

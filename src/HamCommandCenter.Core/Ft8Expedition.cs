@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace HamCommandCenter.Core;
 
 /// <summary>
@@ -74,8 +76,7 @@ public static class Ft8Expedition
         nextCall = second[0];
         string rep = second[^1];
         if (rep.StartsWith('R') && rep.Length > 1) rep = rep[1..];
-        int.TryParse(rep, System.Globalization.NumberStyles.Integer,
-            System.Globalization.CultureInfo.InvariantCulture, out report);
+        int.TryParse(rep, NumberStyles.Integer, CultureInfo.InvariantCulture, out report);
         return true;
     }
 

@@ -14,7 +14,7 @@ public sealed class Ft8SequencerOptions
     public bool HoldTx         { get; set; }
     public Ft8CallPick CallPick { get; set; }
     public int MaxRetries      { get; set; } = 5;
-    public int HoundCallHz     { get; set; } = 1350;  // hound calling audio frequency
+    public int HoundCallHz     { get; set; } = Ft8Expedition.HoundCallHz;  // hound calling audio frequency
     public int DefaultTxHz     { get; set; } = 1500;
     public int SlotMs          { get; set; } = 15000;
     public string Mode         { get; set; } = "FT8";

@@ -61,7 +61,7 @@ namespace HamCommandCenter.Core
 
             double offsetSec = slotMs <= Ft4SlotMillis ? Ft4DeepDecodeOffsetSeconds
                 : slotMs == SlotSeconds * 1000 ? DeepDecodeOffsetSeconds
-                : Q65Mode.TryFromSlotMs(slotMs, out var q3) ? q3.DecodeAtSeconds
+                : Q65Mode.TryFromSlotMs(slotMs, out var q65) ? q65.DecodeAtSeconds
                 : DeepDecodeOffsetSeconds;
             return SlotStart(slotStart, slotMs).AddSeconds(offsetSec);
         }

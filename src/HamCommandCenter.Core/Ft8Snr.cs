@@ -57,7 +57,7 @@ namespace HamCommandCenter.Core
         private static double WindowDb(ReadOnlySpan<short> pcm, int sampleRate, double freqHz)
         {
             double tone = TonePower(pcm, sampleRate, freqHz);
-            var noise = new System.Collections.Generic.List<double>(24);
+            var noise = new List<double>(24);
             for (double f = 300; f <= RefBwHz; f += 90)
             {
                 if (Math.Abs(f - freqHz) < 80) continue;
@@ -68,11 +68,11 @@ namespace HamCommandCenter.Core
                 return -21;
 
             noise.Sort();
-            double noise25 = noise[noise.Count / 2];
-            if (noise25 <= 1e-20) noise25 = 1e-20;
+            double noiseMedian = noise[noise.Count / 2];
+            if (noiseMedian <= 1e-20) noiseMedian = 1e-20;
             double binHz = (double)sampleRate / pcm.Length;
             double refFactor = 10 * Math.Log10(RefBwHz / Math.Max(3.0, binHz));
-            double db = 10 * Math.Log10(tone / noise25) - refFactor;
+            double db = 10 * Math.Log10(tone / noiseMedian) - refFactor;
             return db;
         }
 

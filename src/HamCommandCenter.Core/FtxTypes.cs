@@ -70,7 +70,7 @@ public struct FtxDecodeStatus
 [StructLayout(LayoutKind.Sequential)]
 public unsafe struct FtxMessage
 {
-    public fixed byte Payload[10];
+    public fixed byte Payload[Ft8LibNative.PayloadBytes];
     public ushort Hash;
 }
 

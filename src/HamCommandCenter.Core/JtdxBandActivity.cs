@@ -115,13 +115,13 @@ namespace HamCommandCenter.Core
 
         /// <summary>
         /// Match a decode row on the desk. Prefer exact <see cref="DecodeTick.Id"/>, then normalized
-        /// message line + <paramref name="tms"/> (same slot), then message + optional DF.
+        /// message line + <paramref name="timeMs"/> (same slot), then message + optional DF.
         /// </summary>
         public static DecodeTick? PickClicked(
             IReadOnlyList<DecodeTick>? list,
             string? id,
             string? message,
-            uint tms,
+            uint timeMs,
             int? dfHz)
         {
             if (list == null || list.Count == 0) return null;
@@ -136,7 +136,7 @@ namespace HamCommandCenter.Core
             }
 
             string key = LineKey(message);
-            uint slot = tms % 86_400_000u;
+            uint slot = timeMs % 86_400_000u;
             if (slot != 0 && key.Length > 0)
             {
                 DecodeTick? fallback = null;

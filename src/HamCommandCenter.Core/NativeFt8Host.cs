@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace HamCommandCenter.Core;
 
 /// <summary>
@@ -37,7 +39,7 @@ public sealed class NativeFt8Host : IDisposable
     private int _decodeGen;
 
     /// <summary>Monotonic count of decodes the background worker has retired.</summary>
-    public int DecodeGen => System.Threading.Volatile.Read(ref _decodeGen);
+    public int DecodeGen => Volatile.Read(ref _decodeGen);
     private readonly IFt8QsoTrace? _trace;
     private int _q65FtolHz;      // 0 = HCC's own CQ-sub pass
     private bool _q65AvgOn;
@@ -96,7 +98,7 @@ public sealed class NativeFt8Host : IDisposable
             }
 
             // Raised off the audio thread so a slow subscriber cannot stall it.
-            System.Threading.ThreadPool.QueueUserWorkItem(_ =>
+            ThreadPool.QueueUserWorkItem(_ =>
             {
                 try { QsoReady?.Invoke(); }
                 catch { /* best-effort */ }
@@ -123,9 +125,9 @@ public sealed class NativeFt8Host : IDisposable
 
     public bool Running => _audio.Running;
     /// <summary>Whether the DSP is present.</summary>
-    public bool DspAvailable => _dsp!.IsAvailable;
+    public bool DspAvailable => _dsp.IsAvailable;
     /// <summary>The DSP name shown in the UI; "hcc_ft8" is the fallback for an unnamed engine.</summary>
-    public string DspEngine => string.IsNullOrEmpty(_dsp!.Engine) ? "hcc_ft8" : _dsp.Engine;
+    public string DspEngine => string.IsNullOrEmpty(_dsp.Engine) ? "hcc_ft8" : _dsp.Engine;
     /// <summary>Snapshot of the radiating flag, taken under the gate.</summary>
     public bool Transmitting { get { lock (_gate) return _transmitting; } }
 
@@ -162,7 +164,7 @@ public sealed class NativeFt8Host : IDisposable
         get
         {
             var hint = _audio.Hint;
-            var engine = _dsp!.Engine;
+            var engine = _dsp.Engine;
             var status = _dsp.Status;
             var joined = engine.Length == 0 ? hint : hint.Length == 0 ? engine : hint + " · " + engine;
             if (status.Length != 0)
@@ -186,7 +188,7 @@ public sealed class NativeFt8Host : IDisposable
         // A failure already expressed as an audio hint is the complete
         // sentence; otherwise name whether the DSP is there.
         StatusText = !string.IsNullOrWhiteSpace(_audio.Hint) ? _audio.Hint
-                     : _dsp!.IsAvailable ? "HCC FT8" : "HCC FT8 · DSP offline";
+                     : _dsp.IsAvailable ? "HCC FT8" : "HCC FT8 · DSP offline";
         Changed?.Invoke();
     }
 
@@ -197,7 +199,7 @@ public sealed class NativeFt8Host : IDisposable
     public void Configure(Ft8SequencerOptions options)
     {
         _seq.Configure(options);
-        _dsp!.Configure(options.MyCall, options.MyGrid);
+        _dsp.Configure(options.MyCall, options.MyGrid);
         RefreshTxArm();
     }
 
@@ -206,7 +208,7 @@ public sealed class NativeFt8Host : IDisposable
     /// accepted for interface compatibility and not used.
     /// </summary>
     public void ApplyDecodeLimits(int threads, int lowHz, int highHz) =>
-        _dsp!.SetLimits(lowHz, highHz);
+        _dsp.SetLimits(lowHz, highHz);
 
     public void SetBand(string band)
     {
@@ -281,8 +283,7 @@ public sealed class NativeFt8Host : IDisposable
     {
         // A dragged marker can land past a span's end; everything derived
         // from the centre runs on the clamped value.
-        var mode = Mode;
-        hz = DigiModes.Resolve(mode).Item2.ClampRxDf(hz);
+        hz = DigiModes.Resolve(Mode).Spec.ClampRxDf(hz);
         lock (_gate) _rxDf = hz;
         PushQ65Decode();   // QSO/CQ lane centre
         Changed?.Invoke();
@@ -410,7 +411,7 @@ public sealed class NativeFt8Host : IDisposable
         Changed?.Invoke();
     }
 
-    // ---- RigStatus projection --------------------------------------------------
+    // ---- RadioStatus projection --------------------------------------------------
 
     /// <summary>
     /// The sequencer's <see cref="Ft8Sequencer.ToRadioStatus"/> projection,
@@ -439,7 +440,7 @@ public sealed class NativeFt8Host : IDisposable
         status.ClientId = "HCC FT8";
         status.ClientVersion = DigiEngineHost.Version;
         status.RxDf = RxDf;
-        status.TrPeriod = DigiModes.Resolve(mode).Item2.TrPeriodSeconds;
+        status.TrPeriod = DigiModes.Resolve(mode).Spec.TrPeriodSeconds;
         return status;
     }
 
@@ -456,7 +457,6 @@ public sealed class NativeFt8Host : IDisposable
 
     private void OnDeepDecode(Ft8SlotCapture captured)
     {
-        var spawn = false;
         lock (_gate)
         {
             // The oldest pending capture, if any, is the anchor the priority
@@ -469,7 +469,7 @@ public sealed class NativeFt8Host : IDisposable
                     captured.Early, captured.SlotStart,
                     captured.Early && _seq.WouldTransmit(captured.Period)))
             {
-                _trace?.Note("decode-drop", $"early={captured.Early} period={captured.Period} start={captured.SlotStart.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)}");
+                _trace?.Note("decode-drop", $"early={captured.Early} period={captured.Period} start={captured.SlotStart.ToString("HH:mm:ss", CultureInfo.InvariantCulture)}");
                 return;
             }
 
@@ -479,14 +479,13 @@ public sealed class NativeFt8Host : IDisposable
 
             // Busy from enqueue, not from when the worker gets to the frame.
             _decoding = true;
-            spawn = true;
         }
         Changed?.Invoke();
         if (Interlocked.Exchange(ref _decodeWorker, 1) == 1)
         {
             return;
         }
-        System.Threading.ThreadPool.QueueUserWorkItem(_ => DrainDecodes());
+        ThreadPool.QueueUserWorkItem(_ => DrainDecodes());
     }
 
     private void DrainDecodes()
@@ -530,7 +529,7 @@ public sealed class NativeFt8Host : IDisposable
 
                 var end = captured.SlotStart.AddMilliseconds(Ft8SlotClock.SlotMillis(Mode));
                 var lateMs = (DateTimeOffset.UtcNow - end).TotalMilliseconds;
-                _trace?.Note("decode-pass", $"early={captured.Early} period={captured.Period} deep={(deep ? "1" : "0")} lateMs={lateMs.ToString("0", System.Globalization.CultureInfo.InvariantCulture)} samples={captured.Samples}");
+                _trace?.Note("decode-pass", $"early={captured.Early} period={captured.Period} deep={(deep ? "1" : "0")} lateMs={lateMs.ToString("0", CultureInfo.InvariantCulture)} samples={captured.Samples}");
 
                 // Tell the page a retire happened, once per slot.
                 Interlocked.Increment(ref _decodeGen);
@@ -559,7 +558,7 @@ public sealed class NativeFt8Host : IDisposable
 
             if (more)
             {
-                System.Threading.ThreadPool.QueueUserWorkItem(_ => DrainDecodes());
+                ThreadPool.QueueUserWorkItem(_ => DrainDecodes());
             }
             Changed?.Invoke();
         }
@@ -616,7 +615,7 @@ public static class Ft8Waveform
         set => NativeReadyLocal.Value = value;
     }
 
-    private static readonly System.Threading.AsyncLocal<Func<bool>?> NativeReadyLocal = new();
+    private static readonly AsyncLocal<Func<bool>?> NativeReadyLocal = new();
 
     /// <summary>
     /// Synthesizes audio for a sequencer message at <paramref name="audioHz"/> (dial offset)
@@ -683,13 +682,13 @@ public static class Ft8Waveform
             return null;
         }
 
-        byte* payload = stackalloc byte[10];
+        byte* payload = stackalloc byte[Ft8LibNative.PayloadBytes];
         if (HccQ65Native.Pack77(message, payload) != 0)
         {
             return null;
         }
 
-        byte* tones = stackalloc byte[85];
+        byte* tones = stackalloc byte[HccQ65Native.Symbols];
         if (HccQ65Native.EncodeTones(payload, tones) != 0)
         {
             return null;
@@ -705,7 +704,7 @@ public static class Ft8Waveform
         fixed (short* destination = wave)
         {
             var written = HccQ65Native.Synthesize(
-                tones, mode.PeriodSeconds, mode.Letter, audioHz, 12_000, destination, wave.Length);
+                tones, mode.PeriodSeconds, mode.Letter, audioHz, Ft8Protocol.SampleRate, destination, wave.Length);
             if (written <= 0)
             {
                 return null;
@@ -730,7 +729,7 @@ public static class Ft8Waveform
             return null;
         }
 
-        byte* payload = stackalloc byte[10];
+        byte* payload = stackalloc byte[Ft8LibNative.PayloadBytes];
         if (HccFt8Native.Pack77(message, payload) != 0)
         {
             return null;
@@ -738,16 +737,16 @@ public static class Ft8Waveform
 
         if (ft4)
         {
-            byte* tones = stackalloc byte[105];
+            byte* tones = stackalloc byte[Ft8LibNative.Ft4Symbols];
             if (HccFt8Native.EncodeTonesFt4(payload, tones) != 0)
             {
                 return null;
             }
 
-            var wave = new short[60_480];   // 105 × 576
+            var wave = new short[Ft8Frames.Ft4WaveformSamples];   // 105 × 576
             fixed (short* destination = wave)
             {
-                var written = HccFt8Native.SynthesizeFt4(tones, audioHz, 12_000, destination, wave.Length);
+                var written = HccFt8Native.SynthesizeFt4(tones, audioHz, Ft8Protocol.SampleRate, destination, wave.Length);
                 if (written <= 0)
                 {
                     return null;
@@ -763,16 +762,16 @@ public static class Ft8Waveform
         }
         else
         {
-            byte* tones = stackalloc byte[79];
+            byte* tones = stackalloc byte[Ft8LibNative.Ft8Symbols];
             if (HccFt8Native.EncodeTones(payload, tones) != 0)
             {
                 return null;
             }
 
-            var wave = new short[151_680];  // 79 × 1920
+            var wave = new short[Ft8Frames.WaveformSamples];  // 79 × 1920
             fixed (short* destination = wave)
             {
-                var written = HccFt8Native.Synthesize(tones, audioHz, 12_000, destination, wave.Length);
+                var written = HccFt8Native.Synthesize(tones, audioHz, Ft8Protocol.SampleRate, destination, wave.Length);
                 if (written <= 0)
                 {
                     return null;
@@ -790,8 +789,8 @@ public static class Ft8Waveform
 
     internal static short[]? SynthesizeFsk(string message, int audioHz, bool ft4 = false)
     {
-        var symbols = ft4 ? 105 : 79;
-        var samplesPerSymbol = ft4 ? 576 : 1920;
+        var symbols = ft4 ? Ft8LibNative.Ft4Symbols : Ft8LibNative.Ft8Symbols;
+        var samplesPerSymbol = ft4 ? Ft8Frames.Ft4SymbolSamples : Ft8Frames.SymbolSamples;
         var tones = new byte[symbols];
         // Deterministic per message.
         var seed = (uint)StringComparer.Ordinal.GetHashCode(message);
@@ -808,7 +807,7 @@ public static class Ft8Waveform
         {
             var tone = tones[i / samplesPerSymbol];
             var frequency = audioHz + tone * spacingHz;
-            phase += 2d * Math.PI * frequency / 12_000d;
+            phase += 2d * Math.PI * frequency / Ft8Protocol.SampleRate;
             wave[i] = (short)(Math.Sin(phase) * 28_000d);
         }
 

@@ -1,3 +1,5 @@
+using System.Text;
+
 namespace HamCommandCenter.Core;
 
 /// <summary>SuperFox frame: Fox call, payload and signature bytes.</summary>
@@ -68,7 +70,7 @@ public sealed class SuperFoxKeyRing : ISuperFoxVerifier
                 int rc = HccFt8Native.SuperFoxVerify(p, payload.Length, s, signature.Length, k, publicKey.Length, f, foxOut.Length);
                 if (rc < 0)
                     return false;
-                string fox = System.Text.Encoding.ASCII.GetString(foxOut).TrimEnd('\0', ' ');
+                string fox = Encoding.ASCII.GetString(foxOut).TrimEnd('\0', ' ');
                 result = new SuperFoxVerifyResult(
                     rc == 0 ? SuperFoxTrust.Verified : SuperFoxTrust.Unverified,
                     fox.Length > 0 ? fox : call,

@@ -12,7 +12,7 @@ public sealed class BusAudioIo : IFt8AudioIo, IDisposable, IRxSink
     private readonly string _owner;
     private const int MaxQueued = 48000;
     private readonly object _gate = new();
-    private readonly System.Collections.Generic.Queue<short> _rx = new();
+    private readonly Queue<short> _rx = new();
     private short[] _scratch = new short[1024];
     private bool _started;
     private long _lastTee = long.MinValue / 2;
@@ -20,7 +20,7 @@ public sealed class BusAudioIo : IFt8AudioIo, IDisposable, IRxSink
 
     public BusAudioIo(IAudioBus bus, string owner) { _bus = bus; _owner = owner; }
 
-    public int SampleRate => 12000;
+    public int SampleRate => Ft8Protocol.SampleRate;
     public string Hint => _bus.Diag();
 
     public bool TryStart(out string error) { _started = true; error = _bus.Attach(_owner, this, true); return error.Length == 0; }

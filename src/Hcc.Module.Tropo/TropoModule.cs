@@ -582,7 +582,7 @@ public sealed class TropoModule : DeskModuleBase
             pathKm = dxGridNow.Length > 0 ? pathM.PathKm : null,
             bearing = dxGridNow.Length > 0 ? pathM.Bearing : null,
             rxDf = host.RxDf, txHz = seq.TxAudioHz,
-            minBaseHz = q.MinBaseHz, maxBaseHz = q.MaxBaseHz, minHz = 200, maxHz = 3000,
+            minBaseHz = q.MinBaseHz, maxBaseHz = q.MaxBaseHz, minHz = Q65Mode.AudioLowHz, maxHz = Q65Mode.AudioHighHz,
             occupiedHz = q.OccupiedHz,
             holdTx = seq.HoldTx, skipTx1 = seq.SkipTx1,
             callPick = seq.CallPick == Ft8CallPick.Best ? "best" : "first",
@@ -606,7 +606,7 @@ public sealed class TropoModule : DeskModuleBase
 
     /// <summary>The shared display-line format: 16 lines x 400 bins up to
     /// <see cref="WfHighHz"/>, each bin the peak of its source columns.</summary>
-    internal static object Waterfall(System.Collections.Generic.IReadOnlyList<AfLine> afLines)
+    internal static object Waterfall(IReadOnlyList<AfLine> afLines)
     {
         var levels = new string[afLines.Count];
         var bins = new byte[WfBins];
@@ -821,7 +821,7 @@ public sealed class TropoModule : DeskModuleBase
                 Autolog(host, leaving: true);
                 var tx6 = st.Store.Get("cq", "");
                 var cq = tx6.StartsWith("CQ", StringComparison.OrdinalIgnoreCase)
-                    ? tx6 : Ft8Console.BuildCq(St.Info.MyCall, St.Info.MyGrid, "NONE");
+                    ? tx6 : Ft8Console.BuildCq(St.Info.MyCall, St.Info.MyGrid, Ft8Console.NoCqTag);
                 host.SetTx6(cq);
                 _console.StartCq(St.Info.MyCall, St.Info.MyGrid, Ft8Console.ParseCqTag(cq, St.Info.MyCall));
                 _status = "";
