@@ -19,8 +19,8 @@ public sealed partial class Ft8AudioEngine : IDisposable
 
     private static double[] EarlyOffsets()
     {
-        var lean = EarlyOffsetsOverride;
-        if (lean is not null) return lean();
+        var overridden = EarlyOffsetsOverride;
+        if (overridden is not null) return overridden();
         return DigiEngineHost.Lean()
             ? EarlyDecodeOffsetsLean
             : EarlyDecodeOffsetsSeconds;

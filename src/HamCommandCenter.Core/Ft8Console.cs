@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using HamCommandCenter.Modules;
 
 namespace HamCommandCenter.Core;
 
@@ -790,8 +789,8 @@ public sealed class Ft8Console
         else if (!string.IsNullOrEmpty(LastTxMessage))
         {
             // Nothing queued matched: the last message the radio had queued still names the Tx slot.
-            int afterLocal = MatchTxIndex(msgs, LastTxMessage, report);
-            if (afterLocal > 0) idx = afterLocal;
+            int lastMatched = MatchTxIndex(msgs, LastTxMessage, report);
+            if (lastMatched > 0) idx = lastMatched;
         }
         if (idx <= 0 || idx == 6 || Phase == "cq") idx = 2;      // Tx6 FREE TEXT / CQ
         if (idx == 1) idx = 2;                                    // TX1 never sent in a standard QSO

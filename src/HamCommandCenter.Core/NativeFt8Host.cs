@@ -331,14 +331,14 @@ public sealed class NativeFt8Host : IDisposable
 
     private void PushQ65Decode()
     {
-        int fc, f, d;
+        int rxHz, fTolHz, driftHz;
         lock (_gate)
         {
-            fc = _rxDf;
-            f = _q65FtolHz;
-            d = _q65DriftHz;
+            rxHz = _rxDf;
+            fTolHz = _q65FtolHz;
+            driftHz = _q65DriftHz;
         }
-        _dsp.SetQ65Decode(fc, f, d);
+        _dsp.SetQ65Decode(rxHz, fTolHz, driftHz);
     }
 
     /// <summary>Monitor the receive audio (see <see cref="Ft8AudioEngine.SetRxMonitor"/>).</summary>
@@ -361,8 +361,8 @@ public sealed class NativeFt8Host : IDisposable
 
     public void SetMode(string mode)
     {
-        var (module, spec) = DigiModes.Resolve(mode);
-        module.ApplyDecoder(_dsp!, spec);     // the mode knows its own waveform bounds
+        var (impl, spec) = DigiModes.Resolve(mode);
+        impl.ApplyDecoder(_dsp, spec);     // the mode knows its own waveform bounds
         var name = spec.Name;
         lock (_gate)
         {
@@ -640,8 +640,8 @@ public static class Ft8Waveform
             return null;
         }
 
-        var (module, spec) = DigiModes.Resolve(mode);
-        return module.Synthesize(message, audioHz, spec);
+        var (impl, spec) = DigiModes.Resolve(mode);
+        return impl.Synthesize(message, audioHz, spec);
     }
 
     /// <summary>

@@ -533,7 +533,7 @@ public sealed class TropoModule : DeskModuleBase
         Q65Mode.TryParse(host.Mode, out var q);
         var seq = host.Sequencer;
         var dxGridNow = Ft8Console.ShortGrid(seq.DxGrid).Length > 0 ? seq.DxGrid : _console.DxGrid;
-        var pathM = PathTo(myGrid, dxGridNow);
+        var dxPath = PathTo(myGrid, dxGridNow);
         var rows = Rows();
         try { PaintMap(host, rows, myCall, myGrid, dxGridNow); } catch { }
         var shown = Math.Max(0, rows.Length - MaxRows);
@@ -578,9 +578,9 @@ public sealed class TropoModule : DeskModuleBase
             firstTx = status.TxFirst, phase = _console.Phase,
             seqTx = seq.TxIndex, messages = seq.Messages, txMessage = status.TxMessage ?? "",
             dxCall = seq.DxCall, dxGrid = dxGridNow, sentRst = seq.ReportSent, recvRst = seq.ReportRcvd,
-            km = dxGridNow.Length > 0 ? pathM.Km : null,
-            pathKm = dxGridNow.Length > 0 ? pathM.PathKm : null,
-            bearing = dxGridNow.Length > 0 ? pathM.Bearing : null,
+            km = dxGridNow.Length > 0 ? dxPath.Km : null,
+            pathKm = dxGridNow.Length > 0 ? dxPath.PathKm : null,
+            bearing = dxGridNow.Length > 0 ? dxPath.Bearing : null,
             rxDf = host.RxDf, txHz = seq.TxAudioHz,
             minBaseHz = q.MinBaseHz, maxBaseHz = q.MaxBaseHz, minHz = Q65Mode.AudioLowHz, maxHz = Q65Mode.AudioHighHz,
             occupiedHz = q.OccupiedHz,
