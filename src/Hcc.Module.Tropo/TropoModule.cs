@@ -227,7 +227,7 @@ public sealed class TropoModule : DeskModuleBase
             host.SetMode(options.Mode);
             host.SetRxHz(Int(st.Store.Get("rxDf", "1000"), 1000));         // Rx Hz = cursor
             host.SetTxHz(options.DefaultTxHz);
-            host.ApplyDecodeLimits(1, 200, 3000);   // decode window: off / low / high Hz
+            host.ApplyDecodeLimits(1, Q65Mode.AudioLowHz, Q65Mode.AudioHighHz);   // decode window: off / low / high Hz
             // Frequency tolerance and drift bound the decoder's frequency hypothesis.
             host.SetQ65Tolerance(Int(st.Store.Get("ftol", "0"), 0),
                                  Int(st.Store.Get("drift", "-1"), -1));
