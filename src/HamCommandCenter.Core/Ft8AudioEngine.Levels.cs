@@ -2,6 +2,9 @@ namespace HamCommandCenter.Core;
 
 public sealed partial class Ft8AudioEngine
 {
+    /// <summary>A level change inside the last 100 ms that is still to be raised.</summary>
+    private bool _vuHeld;
+
     /// <summary>Peak level (0–100) of the newest receive or transmit block; an empty transmit block means silence.</summary>
     private void NoteVu(bool receive, ReadOnlySpan<short> pcm)
     {
@@ -12,8 +15,10 @@ public sealed partial class Ft8AudioEngine
         bool raise;
         lock (_gate)
         {
-            raise = (receive ? _rxVu : _txVu) != vu && now - _vuTick >= 100;
+            var due = _vuHeld || (receive ? _rxVu : _txVu) != vu;
+            raise = due && now - _vuTick >= 100;
             if (receive) _rxVu = vu; else _txVu = vu;
+            _vuHeld = due && !raise;
             if (raise) _vuTick = now;
         }
         if (raise) LevelsChanged?.Invoke();

@@ -324,7 +324,7 @@ public sealed class Ft8Console
         myCall = (myCall ?? "").Trim().ToUpperInvariant();
         activity = NormalizeActivity(activity);
         if (activity == NoCqTag)
-            return Fit13(myCall.Length == 0 ? "CQ" : $"CQ {myCall}", "CQ");
+            return Fit13(myCall.Length == 0 ? "CQ" : $"CQ {myCall}", myCall);
         if (myCall.Length == 0) return Fit13($"CQ {activity}", "CQ");
         foreach (var tag in FreeTextTags(activity))
         {
@@ -792,7 +792,7 @@ public sealed class Ft8Console
             int lastMatched = MatchTxIndex(msgs, LastTxMessage, report);
             if (lastMatched > 0) idx = lastMatched;
         }
-        if (idx <= 0 || idx == 6 || Phase == "cq") idx = 2;      // Tx6 FREE TEXT / CQ
+        if (idx <= 0 || idx == 6 || (Phase == "cq" && matched <= 0)) idx = 2;      // Tx6 FREE TEXT / CQ
         if (idx == 1) idx = 2;                                    // TX1 never sent in a standard QSO
 
         var dxChanged = !SameCall(dx, DxCall);
@@ -948,6 +948,7 @@ public sealed class Ft8Console
     {
         if (Rank(phase) < Rank(Phase)) return;
         Phase = phase;
+        TxIndex = txIndex;
         Status = status;
     }
 

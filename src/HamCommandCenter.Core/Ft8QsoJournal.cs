@@ -48,7 +48,7 @@ public sealed class Ft8QsoJournal : IFt8QsoTrace, IDisposable
             Append(line);
             return;
         }
-        _lines.TryAdd(line);
+        try { _lines.TryAdd(line); } catch (InvalidOperationException) { }   // Dispose completed the queue meanwhile
     }
 
     /// <summary>Closes the queue and waits (bounded) for the writer to drain

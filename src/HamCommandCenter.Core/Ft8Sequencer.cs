@@ -491,8 +491,9 @@ public sealed class Ft8Sequencer
         lock (_gate)
         {
             if (string.IsNullOrWhiteSpace(dxCall) || dxCall.Trim().Length < 3)
-            {   // an empty call resets the QSO: no DX, nothing armed
-                _dx = ""; _dxGrid = ""; _txIndex = 0; _txEnabled = false;
+            {   // an empty call resets the QSO: a finished one is queued for logging, no DX, nothing armed
+                ParkCurrentLocked(leaving: true, radiated: _sentClose);
+                _dx = ""; _dxGrid = ""; _txIndex = 0; _txEnabled = false; _sentClose = false; _rr73Out = false;
                 _msgs = new[] { "", "", "", "", "", "" };
                 return;
             }
@@ -1108,6 +1109,7 @@ public sealed class Ft8Sequencer
             if (!Ft8Console.SameCall(_callers[i].Call, their)) continue;
             if (snr > _callers[i].Snr)
                 _callers[i] = (their, snr, grid ?? "", tick, heard, _cycle);
+            else _callers[i] = _callers[i] with { Cycle = _cycle };   // still calling
             return;
         }
         _callers.Add((their, snr, grid ?? "", tick, heard, _cycle));

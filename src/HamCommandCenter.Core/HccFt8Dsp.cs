@@ -115,7 +115,7 @@ public sealed partial class HccFt8Dsp : IFt8Dsp
         {
             try
             {
-                int budget = ResolveBudgetMs(budgetMs, protocol, _budgetMs);
+                int budget = _q65 is null ? ResolveBudgetMs(budgetMs, protocol, _budgetMs) : budgetMs;   // Q65 resolves its own
                 return Decode(pcm12k, budget, protocol, fMin, fMax);
             }
             catch (DllNotFoundException) { return Array.Empty<Ft8NativeHit>(); }

@@ -17,13 +17,13 @@ public class QsoTests
         Assert.Equal(["W9XYZ K1ABC FN42", "W9XYZ K1ABC -07", "W9XYZ K1ABC R-07", "W9XYZ K1ABC RR73", "W9XYZ K1ABC 73", "CQ DX K1ABC FN42"], c.Messages);
 
         c.NoteDecode(Tick("K1ABC W9XYZ R-11"), "K1ABC");
-        Assert.Equal("rreport", c.Phase);
+        Assert.Equal(("rreport", 4), (c.Phase, c.TxIndex));         // the Tx slot moves with the phase
         c.NoteDecode(Tick("K1ABC W9XYZ -11"), "K1ABC");          // never backwards
         Assert.Equal("rreport", c.Phase);
         c.NoteDecode(Tick("K1ABC G4XYZ RR73"), "K1ABC");         // someone else
         Assert.Equal("rreport", c.Phase);
         c.NoteDecode(Tick("K1ABC W9XYZ RR73"), "K1ABC");
-        Assert.Equal("confirmed", c.Phase);
+        Assert.Equal(("confirmed", 5), (c.Phase, c.TxIndex));
         c.MarkLogged("W9XYZ");
         Assert.Equal("logged", c.Phase);
         Assert.False(c.QsoStarted);
@@ -40,6 +40,7 @@ public class QsoTests
         c.ApplyTx6("CQ K1ABC FN42", "K1ABC", "FN42");
         Assert.Equal(("NONE", "CQ K1ABC FN42"), (c.Activity, c.Messages[5]));
         Assert.Equal("CQ SO K1ABCD", Ft8Console.BuildCqFreeText("K1ABCD", "SOTA"));
+        Assert.Equal("VP2E/K1ABC/P", Ft8Console.BuildCqFreeText("VP2E/K1ABC/P", Ft8Console.NoCqTag));   // too long for CQ: the call alone
     }
 
     [Fact]
@@ -57,6 +58,9 @@ public class QsoTests
         Assert.Equal(("", "idle"), (idle.DxCall, idle.Phase));
         idle.SyncFromRadio(new RadioStatus { TxMessage = "CQ K1ABC FN42", TxEnabled = true }, "K1ABC", "FN42", "DX");
         Assert.Equal(("cq", "CQ K1ABC FN42"), (idle.Phase, idle.Messages[5]));
+        // Calling CQ while the radio already has a directed R-report queued: the slot is the message's.
+        idle.SyncFromRadio(new RadioStatus { DxCall = "W9XYZ", TxMessage = "W9XYZ K1ABC R-07", Report = "-07", TxEnabled = true }, "K1ABC", "FN42", "DX");
+        Assert.Equal((3, "report"), (idle.TxIndex, idle.Phase));
     }
 
     [Fact]
@@ -83,6 +87,7 @@ public class QsoTests
 
         var plan = seq.OnDecode(Tick("K1ABC W9XYZ EN37", snr: -14), Ft8PeriodKind.Odd);
         Assert.True(plan.ArmTx);
+        seq.OnDecode(Tick("K1ABC G4ABC IO91", snr: -5), Ft8PeriodKind.Odd);     // a second caller waits
         Assert.Equal(("W9XYZ K1ABC -14", "W9XYZ", "EN37"), (seq.CurrentMessage, seq.DxCall, seq.DxGrid));
         Assert.Equal(Ft8PeriodKind.Even, seq.TxPeriod);
 
@@ -99,6 +104,16 @@ public class QsoTests
         var draft = Assert.Single(seq.TakeLoggables(radiated: true));
         Assert.Equal(("W9XYZ", "EN37", "-14", "-09"), (draft.DxCall, draft.DxGrid, draft.ReportSent, draft.ReportRcvd));
         Assert.Empty(seq.TakeLoggables(leaving: true));
+
+        // The waiting caller, still calling, is worked next; leaving after our 73 still logs it.
+        seq.OnDecode(Tick("K1ABC G4ABC IO91", snr: -5), Ft8PeriodKind.Odd);
+        seq.OnSlotStart(Ft8PeriodKind.Odd);
+        seq.OnSlotStart(Ft8PeriodKind.Even);
+        Assert.Equal(("G4ABC", "G4ABC K1ABC -05"), (seq.DxCall, seq.CurrentMessage));
+        seq.OnDecode(Tick("K1ABC G4ABC RR73"), Ft8PeriodKind.Odd);
+        seq.OnSlotStart(Ft8PeriodKind.Even);
+        seq.SetDx("");
+        Assert.Equal("G4ABC", Assert.Single(seq.TakeLoggables()).DxCall);
     }
 
     [Fact]
