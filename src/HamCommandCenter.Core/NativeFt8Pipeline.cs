@@ -80,7 +80,7 @@ public sealed class NativeFt8Pipeline
             if (!Ft8Console.IsShownDecode(h.Message)) continue;
             var tick = Ft8DecodeMapper.ToTick(h, utc, band, Ft8SlotClock.SlotMillis(_seq.Mode), _seq.Mode);
             bool known;
-            lock (_gate)
+            lock (_table ?? _gate)   // the owner of the table clears it under the same lock
             {
                 known = _table is not null && JtdxBandActivity.IndexOfLine(_table, tick) >= 0;
                 if (known)
@@ -109,7 +109,7 @@ public sealed class NativeFt8Pipeline
             if (!Ft8Console.IsShownDecode(h.Message)) continue;
             var tick = Ft8DecodeMapper.ToTick(h, utc, band, Ft8SlotClock.SlotMillis(_seq.Mode), _seq.Mode);
             bool known;
-            lock (_gate)
+            lock (_table ?? _gate)
             {
                 known = _table is not null && JtdxBandActivity.IndexOfLine(_table, tick) >= 0;
                 if (known)
@@ -137,7 +137,7 @@ public sealed class NativeFt8Pipeline
         {
             if (!Ft8Console.IsShownDecode(h.Message)) continue;
             var tick = Ft8DecodeMapper.ToTick(h, utc, band, Ft8SlotClock.SlotMillis(_seq.Mode), _seq.Mode);
-            lock (_gate) { if (_table is not null) JtdxBandActivity.Apply(_table, tick); }
+            lock (_table ?? _gate) { if (_table is not null) JtdxBandActivity.Apply(_table, tick); }
             added.Add(tick);
             // SuperHound: a verified Fox signature marks the Fox as heard before OnDecode.
             if (_seq.OpMode == Ft8OpMode.SuperHound && h.Payload is { Length: > 0 })

@@ -207,12 +207,13 @@ public sealed class TropoModule : DeskModuleBase
             return;
         }
         var audio = new BusAudioIo(st.Radio.Audio, Id);
+        // Same root the other decoders use (log/), NOT the page store's dir.
+        var journal = new Ft8QsoJournal(Path.Combine(st.Info.DataRoot, "log", ModuleId), false);
+        NativeFt8Host? host = null;
         try
         {
             var options = Options();
-            // Same root the other decoders use (log/), NOT the page store's dir.
-            var journal = new Ft8QsoJournal(Path.Combine(st.Info.DataRoot, "log", ModuleId), false);
-            var host = new NativeFt8Host(options, _decodes, audio,
+            host = new NativeFt8Host(options, _decodes, audio,
                 new BusPtt(st.Radio.Ptt, Id, error => { journal.Note("ptt-fail", error); Say(error); }),
                 Ft8DspFactory.Create(options.MyCall, options.MyGrid, false), journal);
             host.DecodeReady += OnDecode;
@@ -239,6 +240,8 @@ public sealed class TropoModule : DeskModuleBase
         }
         catch (Exception e)
         {
+            host?.Dispose();
+            journal.Dispose();
             audio.Dispose();
             Say("Q65: " + e.Message);
         }
@@ -787,7 +790,7 @@ public sealed class TropoModule : DeskModuleBase
                 host.SetMode(target.Canonical);
                 st.Store.Set("mode", target.Canonical);
                 st.Store.Set("txDf", host.Sequencer.TxAudioHz.ToString(CultureInfo.InvariantCulture));
-                _decodes.Clear();   // the table starts over with the mode
+                lock (_decodes) _decodes.Clear();   // the table starts over with the mode
                 Say("HCC " + target.Canonical);
                 st.Changed();
                 return ModuleReply.Done(target.Canonical);
@@ -904,7 +907,7 @@ public sealed class TropoModule : DeskModuleBase
                 return ModuleReply.Ok;
             }
             case "clear":
-                _decodes.Clear();
+                lock (_decodes) _decodes.Clear();
                 _mapGen = -1;   // the next snapshot repaints an empty map
                 st.Changed();
                 return ModuleReply.Ok;
